@@ -11,7 +11,7 @@ namespace GALDARA.MSTS.Zipper
 	public class ZipperForm: Form
 	{
 		private CheckBox checkRecurse;
-		Label label1;
+		Label labelFilter;
 		private RadioButton radioToggle;
 		private RadioButton radioBinary;
 		private RadioButton radioCompress;
@@ -29,7 +29,7 @@ namespace GALDARA.MSTS.Zipper
 			InitializeComponent();
 			Text += Application.ProductVersion;
 
-			ArrayList a = new ArrayList(args.Length);
+			ArrayList names = new ArrayList(args.Length);
 			foreach (string arg in args)
 			{
 				if (arg.StartsWith("/"))
@@ -41,9 +41,9 @@ namespace GALDARA.MSTS.Zipper
 					else if (arg == "/s") strict = true;
 					else if (arg.StartsWith("/f=")) textFilter.Text = arg.Substring(3);
 				}
-				else a.Add(arg);
+				else names.Add(arg);
 			}
-			if (a.Count > 0) this.args = (string[])(a.ToArray(typeof(string)));
+			if (names.Count > 0) this.args = (string[])(names.ToArray(typeof(string)));
 		}
 
 		private void AddDirectoryFiles(DirectoryInfo dirInfo, ArrayList fileNames)
@@ -95,13 +95,13 @@ namespace GALDARA.MSTS.Zipper
 				}
 			}
 
-			TokenFile.FileFormat f = TokenFile.FileFormat.Unicode;
-			if (radioBinary.Checked) f = TokenFile.FileFormat.Binary;
-			else if (radioCompress.Checked) f = TokenFile.FileFormat.Compressed;
+			TokenFile.FileFormat format = TokenFile.FileFormat.Unicode;
+			if (radioBinary.Checked) format = TokenFile.FileFormat.Binary;
+			else if (radioCompress.Checked) format = TokenFile.FileFormat.Compressed;
 
 			TokenFile tokens;
 			ArrayList failedNames = new ArrayList();
-			int n = 0;
+			int processed = 0;
 
 			progBar.Maximum = fileNames.Count;
 			progBar.Value = 0;
@@ -125,13 +125,13 @@ namespace GALDARA.MSTS.Zipper
 
 					if (!radioToggle.Checked)
 					{
-						if (tokens.Format != f)
+						if (tokens.Format != format)
 						{
-							tokens.Format = f;
-							if (tokens.Format == f)
+							tokens.Format = format;
+							if (tokens.Format == format)
 							{
 								tokens.WriteFile(name);
-								n++;
+								processed++;
 							}
 						}
 					}
@@ -141,14 +141,14 @@ namespace GALDARA.MSTS.Zipper
 						{
 							tokens.Format = TokenFile.FileFormat.Compressed;
 							tokens.WriteFile(name);
-							n++;
+							processed++;
 						}
 					}
 					else if (tokens.DoesUnicode)
 					{
 						tokens.Format = TokenFile.FileFormat.Unicode;
 						tokens.WriteFile(name);
-						n++;
+						processed++;
 					}
 				}
 				catch
@@ -158,8 +158,8 @@ namespace GALDARA.MSTS.Zipper
 			}
 
 			FileName.Visible = false;
-			textOut.AppendText("\r\n\r\n" + n + " file(s) processed successfully!");
-			textOut.AppendText("\r\n" + (fileNames.Count - failedNames.Count - n) +
+			textOut.AppendText("\r\n\r\n" + processed + " file(s) processed successfully!");
+			textOut.AppendText("\r\n" + (fileNames.Count - failedNames.Count - processed) +
 				" file(s) left untouched.");
 			if (failedNames.Count > 0)
 			{
@@ -189,7 +189,7 @@ namespace GALDARA.MSTS.Zipper
 			this.radioCompress = new System.Windows.Forms.RadioButton();
 			this.radioBinary = new System.Windows.Forms.RadioButton();
 			this.radioToggle = new System.Windows.Forms.RadioButton();
-			this.label1 = new System.Windows.Forms.Label();
+			this.labelFilter = new System.Windows.Forms.Label();
 			this.checkRecurse = new System.Windows.Forms.CheckBox();
 			this.SuspendLayout();
 			// 
@@ -291,15 +291,15 @@ namespace GALDARA.MSTS.Zipper
 			this.radioToggle.TabStop = true;
 			this.radioToggle.Text = "Toggle";
 			// 
-			// label1
+			// labelFilter
 			// 
-			this.label1.Font = new System.Drawing.Font("Tahoma", 11F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.World, ((System.Byte)(0)));
-			this.label1.ForeColor = System.Drawing.Color.Gainsboro;
-			this.label1.Location = new System.Drawing.Point(174, 28);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(80, 23);
-			this.label1.TabIndex = 99;
-			this.label1.Text = "Filter /f=";
+			this.labelFilter.Font = new System.Drawing.Font("Tahoma", 11F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.World, ((System.Byte)(0)));
+			this.labelFilter.ForeColor = System.Drawing.Color.Gainsboro;
+			this.labelFilter.Location = new System.Drawing.Point(174, 28);
+			this.labelFilter.Name = "labelFilter";
+			this.labelFilter.Size = new System.Drawing.Size(80, 23);
+			this.labelFilter.TabIndex = 99;
+			this.labelFilter.Text = "Filter /f=";
 			// 
 			// checkRecurse
 			// 
@@ -320,7 +320,7 @@ namespace GALDARA.MSTS.Zipper
 			this.Controls.Add(this.FileName);
 			this.Controls.Add(this.textOut);
 			this.Controls.Add(this.textFilter);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.labelFilter);
 			this.Controls.Add(this.progBar);
 			this.Controls.Add(this.checkRecurse);
 			this.Controls.Add(this.radioUnicode);
