@@ -43,17 +43,14 @@ namespace GALDARA.MSTS.Zipper
 				}
 				else names.Add(arg);
 			}
-			if (names.Count > 0) this.args = (string[])(names.ToArray(typeof(string)));
+			if (names.Count > 0) this.args = (string[])names.ToArray(typeof(string));
 		}
 
 		private void AddDirectoryFiles(DirectoryInfo dirInfo, ArrayList fileNames)
 		{
-			FileInfo[] fileInfos;
-
 			if (textFilter.Text != "")
 			{
-				fileInfos = dirInfo.GetFiles(textFilter.Text);
-				foreach (FileInfo fileInfo in fileInfos)
+				foreach (FileInfo fileInfo in dirInfo.GetFiles(textFilter.Text))
 				{
 					fileNames.Add(fileInfo.FullName);
 				}
@@ -72,9 +69,7 @@ namespace GALDARA.MSTS.Zipper
 
 			if (checkRecurse.Checked)
 			{
-				DirectoryInfo[] dirInfos = dirInfo.GetDirectories();
-
-				foreach (DirectoryInfo d in dirInfos)
+				foreach (DirectoryInfo d in dirInfo.GetDirectories())
 					AddDirectoryFiles(d, fileNames);
 			}
 		}
@@ -89,17 +84,13 @@ namespace GALDARA.MSTS.Zipper
 			{
 				if (File.Exists(name)) fileNames.Add(name);
 				else if (Directory.Exists(name))
-				{
-					DirectoryInfo dirInfo = new DirectoryInfo(name);
-					AddDirectoryFiles(dirInfo, fileNames);
-				}
+					AddDirectoryFiles(new DirectoryInfo(name), fileNames);
 			}
 
 			TokenFile.FileFormat format = TokenFile.FileFormat.Unicode;
 			if (radioBinary.Checked) format = TokenFile.FileFormat.Binary;
 			else if (radioCompress.Checked) format = TokenFile.FileFormat.Compressed;
 
-			TokenFile tokens;
 			ArrayList failedNames = new ArrayList();
 			int processed = 0;
 
@@ -116,7 +107,7 @@ namespace GALDARA.MSTS.Zipper
 
 				try
 				{
-					tokens = TokenFile.ReadFile(name);
+					TokenFile tokens = TokenFile.ReadFile(name);
 					if (!tokens.Validate(strict)) // Don't try to process a bad file!
 					{
 						failedNames.Add(name);
